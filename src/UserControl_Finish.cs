@@ -87,10 +87,8 @@ namespace GalreVo
 
                     item.Group = listViewGroup;
 
-                    // The item must be added to both the group and the list, because group
-                    // membership alone does not display it.
-                    listViewGroup.Items.Add(item);
-                    
+                    // Setting Group adds the item to the group; it must be added to the list too,
+                    // because group membership alone does not display it.
                     listView1.Items.Add(item);
                 }
                 else
@@ -119,8 +117,6 @@ namespace GalreVo
                 item.SubItems.Add(string.Format("Table ID: {0}", table.TableID));
 
                 item.Group = group;
-
-                group.Items.Add(item);
 
                 listView1.Items.Add(item);
             }

@@ -57,7 +57,7 @@ namespace GalreVo.Tools
         public static List<AccessDatabase> GetAccessDatabases()
         {
             List<AccessDatabase> list = null;
-            foreach (SqlDatabaseType key in AccessDatabases.Databases.Keys)
+            foreach (int key in AccessDatabases.Databases.Keys)
             {
                 if (list == null)
                     list = new List<AccessDatabase>();
@@ -81,7 +81,7 @@ namespace GalreVo.Tools
         public static List<AccessDatabase> GetSelectedAccessDatabases(bool bNormalDatabase, bool bDaily)
         {
             List<AccessDatabase> list = null;
-            foreach (SqlDatabaseType key in AccessDatabases.Databases.Keys)
+            foreach (int key in AccessDatabases.Databases.Keys)
             {
                 AccessDatabase accessDatabase = AccessDatabases.Databases[key];
                 if (accessDatabase.IsMigrating)
@@ -110,7 +110,7 @@ namespace GalreVo.Tools
         /// <returns>连接字符串</returns>
         public static string GetAccesssDatabaseConnectionString(SqlDatabaseType type)
         {
-            foreach (SqlDatabaseType key in AccessDatabases.Databases.Keys)
+            foreach (int key in AccessDatabases.Databases.Keys)
             {
                 AccessDatabase accessDatabase = AccessDatabases.Databases[key];
                 if (accessDatabase.SqlDatabaseType == type)
@@ -125,7 +125,7 @@ namespace GalreVo.Tools
         public static List<AccessDatabase> GetMigrationAccessDatabases()
         {
             List<AccessDatabase> list = null;
-            foreach (SqlDatabaseType key in AccessDatabases.Databases.Keys)
+            foreach (int key in AccessDatabases.Databases.Keys)
             {
                 AccessDatabase accessDatabase = AccessDatabases.Databases[key];
                 if (accessDatabase.IsMigrating)
@@ -192,7 +192,7 @@ namespace GalreVo.Tools
         public static List<string> GetAccesssTableIDs(SqlDatabaseType type)
         {
             List<string> result = null;
-            foreach (SqlDatabaseType key in AccessDatabases.Databases.Keys)
+            foreach (int key in AccessDatabases.Databases.Keys)
             {
                 AccessDatabase accessDatabase = AccessDatabases.Databases[key];
                 if (accessDatabase.SqlDatabaseType == type)

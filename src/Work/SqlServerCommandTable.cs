@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using GalreVo.Migration;
 using System.Data.OleDb;
 using System.Text;
