@@ -101,6 +101,23 @@ namespace GalreVo.Tests
         }
 
         [Fact]
+        public void MigrationStopsWithTheServerErrorWhenTheLoginFails()
+        {
+            using (new SeltalorFiles().WithSources())
+            using (StandIn server = new StandIn())
+            {
+                List<string> errors = new List<string>();
+                Process process = Load(server, errors);
+                GlobalData.SqlServer_Main_Password = "wrong";
+
+                Assert.False(process.Do());
+                Assert.Equal(1, errors.Count);
+                Assert.StartsWith("Can't create Sql Server DB_SOLNOVAN_AUDIT database", errors[0]);
+                Assert.Contains("Login failed for user 'sa'.", errors[0]);
+            }
+        }
+
+        [Fact]
         public void MigrationRulesForKeysMissingPrimaryKeysAndReruns()
         {
             using (SeltalorFiles files = new SeltalorFiles().WithSources())
