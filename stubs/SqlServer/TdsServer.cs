@@ -112,8 +112,10 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            catch (IOException) { }
-            catch (ObjectDisposedException) { }
+            catch (Exception)
+            {
+                // A broken or stopped connection ends this session only.
+            }
             finally
             {
                 if (Connection != null)

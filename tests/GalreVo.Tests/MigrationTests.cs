@@ -47,16 +47,7 @@ namespace GalreVo.Tests
 
         private static List<object> Config(string sql)
         {
-            List<object> values = new List<object>();
-            using (SqliteConnection connection = new SqliteConnection("Data Source=" + SeltalorFiles.ConfigPath))
-            using (SqliteCommand command = new SqliteCommand(sql, connection))
-            {
-                connection.Open();
-                using (SqliteDataReader reader = command.ExecuteReader())
-                    while (reader.Read())
-                        values.Add(reader[0]);
-            }
-            return values;
+            return StandIn.FirstColumn(new SqliteConnection("Data Source=" + SeltalorFiles.ConfigPath), sql);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using GalreVo.Tools;
@@ -36,12 +37,21 @@ namespace GalreVo.Tests
 
         public List<object> Column(string database, string sql)
         {
+            return FirstColumn(new SqlConnection(GlobalData.SqlServer_ConnectionString(database)), sql);
+        }
+
+        /// <summary>
+        /// The first column of the query's rows; the connection is closed afterwards.
+        /// </summary>
+        public static List<object> FirstColumn(IDbConnection connection, string sql)
+        {
             List<object> values = new List<object>();
-            using (SqlConnection connection = new SqlConnection(GlobalData.SqlServer_ConnectionString(database)))
-            using (SqlCommand command = new SqlCommand(sql, connection))
+            using (connection)
+            using (IDbCommand command = connection.CreateCommand())
             {
+                command.CommandText = sql;
                 connection.Open();
-                using (SqlDataReader reader = command.ExecuteReader())
+                using (IDataReader reader = command.ExecuteReader())
                     while (reader.Read())
                         values.Add(reader[0]);
             }
