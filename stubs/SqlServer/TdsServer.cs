@@ -192,7 +192,8 @@ namespace SqlServerStandIn
                 _loginId = Catalog.Authenticate(user, Encoding.Unicode.GetString(password));
                 _login = user;
                 database = string.IsNullOrEmpty(database) ? Catalog.Master : database;
-                if (Catalog.DatabaseId(database) == null || !CanAccess(Catalog.RequireDatabase(database)))
+                object databaseId = Catalog.DatabaseId(database);
+                if (databaseId == null || !CanAccess(Convert.ToInt64(databaseId)))
                     throw new SqlError(4060, "Cannot open database \"{0}\" requested by the login. The login failed.", database);
                 Open(database);
                 _loginDatabase = Database;
