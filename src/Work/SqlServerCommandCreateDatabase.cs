@@ -25,9 +25,8 @@ namespace GalreVo.Work
 			// The commands run in list order, so CREATE DATABASE must stay first. Every later
 			// statement names the database and fails if it does not exist yet.
 			_commands.Add( new SqlServerCommandItem( false, String.Format( "CREATE DATABASE [{0}] COLLATE SQL_Latin1_General_CP1_CI_AS", databaseName ) ) );
-			// The compatibility level is read when this command runs, not when the object is
-			// built. BeforeExecute must therefore set it before this constructor runs, or this
-			// line uses whatever level a previous call left behind.
+			// The level here is whatever a previous call left behind. BeforeExecute replaces this
+			// line once it has read the server version.
 			_commands.Add( new SqlServerCommandItem( false, String.Format( "EXEC dbo.sp_dbcmptlevel @dbname=N'{0}', @new_cmptlevel={1}", databaseName, GlobalData.SqlServ_Compatibility_Level ) ) );
 			_commands.Add( new SqlServerCommandItem( false, String.Format( "IF (1 = FULLTEXTSERVICEPROPERTY('IsFullTextInstalled')) BEGIN EXEC [{0}].[dbo].[sp_fulltext_database] @action = 'disable' END", databaseName ) ) );
 
@@ -107,6 +106,8 @@ namespace GalreVo.Work
 					{
 						GlobalData.SqlServ_Compatibility_Level = 100;
 					}
+
+					_commands[1] = new SqlServerCommandItem( false, String.Format( "EXEC dbo.sp_dbcmptlevel @dbname=N'{0}', @new_cmptlevel={1}", DatabaseName, GlobalData.SqlServ_Compatibility_Level ) );
 				}
 			}
 

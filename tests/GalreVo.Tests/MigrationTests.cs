@@ -58,6 +58,8 @@ namespace GalreVo.Tests
             {
                 files.Daily(@"C:\Seltalor3\ACCUME\ac210301.mdb", 3);
                 List<string> errors = new List<string>();
+                // The level an earlier run against an older server left behind.
+                GlobalData.SqlServ_Compatibility_Level = 80;
 
                 Assert.True(Load(server, errors).Do(), string.Join(Environment.NewLine, errors));
 
@@ -67,6 +69,8 @@ namespace GalreVo.Tests
                         server.Name, database, GlobalData.SqlServer_Solnovan_Login, GlobalData.SqlServer_Solnovan_Password);
                     using (SqlConnection connection = new SqlConnection(solnovan))
                         connection.Open();
+                    // The stand-in is version 10.50, which takes level 100.
+                    Assert.Equal(new object[] { 100 }, server.Column("master", "SELECT compatibility_level FROM databases WHERE name = '" + database + "'"));
                 }
                 Assert.Equal(new object[] { 1, 2, 3 }, server.Column("DB_SOLNOVAN_DATA", "SELECT ID FROM CARD ORDER BY ID"));
                 Assert.Equal(new object[] { new byte[] { 1, 2 } }, server.Column("DB_SOLNOVAN_DATA", "SELECT PHOTO FROM CARD WHERE ID = 1"));
