@@ -79,6 +79,7 @@ namespace GalreVo
                 buttonIncludeAll.Enabled = false;
 
                 _bSystemChange = false;
+                CheckButtonAll();
 
                 listViewTables.ItemChecked += new ItemCheckedEventHandler(listView1_ItemChecked);
             }

@@ -238,10 +238,15 @@ namespace GalreVo
 
         /// <summary>
         /// OnCanClose(true) is raised whether or not the migration succeeded; only the done label
-        /// depends on the result.
+        /// depends on the result. An exception thrown by the migration is shown with its errors.
         /// </summary>
         private void backgroundWorker1_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                Process_OnError(e.Error.Message);
+            }
+
             if (_bMigrationResult)
             {
                 labelDone.Visible = true;

@@ -44,9 +44,9 @@ namespace GalreVo.Migration
         {
             switch (this.OleDbType)
             {
-                // BigInt is mapped to Int, so values beyond the 32-bit range would not fit the
-                // target column.
                 case OleDbType.BigInt:
+                    this.SqlDbType = SqlDbType.BigInt;
+                    break;
                 case OleDbType.Integer:
                     this.SqlDbType = SqlDbType.Int;
                     break;

@@ -163,8 +163,7 @@ namespace GalreVo.Migration
             bool bOpened = false;
             bool bFinished = false;
 
-            // Exceptions from opening or reading are swallowed here, so a failure shows only as a
-            // false result.
+            // An exception from opening or reading gives a false result with its message.
             using (OleDbConnection connection = new OleDbConnection(connectionString))
             {
                 try
@@ -175,7 +174,7 @@ namespace GalreVo.Migration
                 }
                 catch (Exception ex)
                 {
-                    string ss = ex.Message;
+                    error = ex.Message;
                 }
 
                 if (bOpened)

@@ -49,7 +49,7 @@ namespace GalreVo.Migration
                 }
                 catch (Exception ex)
                 {
-                    string ss = ex.Message;
+                    error = ex.Message;
                 }
 
                 if (bOpened)

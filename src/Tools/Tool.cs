@@ -128,7 +128,7 @@ namespace GalreVo.Tools
                     dt = new DateTime(
                         MinDate.Year,
                         dtt.Month,
-                        dtt.Day,
+                        Math.Min(dtt.Day, DateTime.DaysInMonth(MinDate.Year, dtt.Month)),
                         dtt.Hour,
                         dtt.Minute,
                         dtt.Second);

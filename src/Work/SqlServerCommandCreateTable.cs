@@ -34,7 +34,7 @@ namespace GalreVo.Work
                 if (!column.IsSupported)
                     continue;
                 string command = string.Format("{0}[{1}] {2}",
-                    comma, column.ColumnName, column.SqlDbType.ToString().ToLower());
+                    comma, Tools.Tool.ToSqlIdentifier(column.ColumnName), column.SqlDbType.ToString().ToLower());
                 if (column.SqlDbType == SqlDbType.VarChar)
                     command += string.Format("({0})", column.Length);
                 if(column.IsPrimary)

@@ -199,7 +199,7 @@ namespace GalreVo.Work
             string comma = string.Empty;
             foreach (AccessColumn column in this.AccessTable.Columns)
             {
-                sb.AppendLine(string.Format("\t{0}[{1}]", comma, column.ColumnName));
+                sb.AppendLine(string.Format("\t{0}[{1}]", comma, Tools.Tool.ToSqlIdentifier(column.ColumnName)));
                 comma = ",";
             }
             sb.AppendLine(")");
@@ -373,7 +373,7 @@ namespace GalreVo.Work
             // 得到主键的最大值
             int maxPrimaryValue = 0;
             string query = string.Format(
-                "SELECT max({0}) FROM [{1}]",
+                "SELECT max([{0}]) FROM [{1}]",
                 primaryColumn.ColumnName,
                 this.AccessTable.TableName);
             if (!this.GetInt(accessConnection, query, out maxPrimaryValue, out error))
@@ -390,7 +390,7 @@ namespace GalreVo.Work
                 this.AccessTable.TableName,
                 unique.ColumnName,
                 unique.SqlDbType == SqlDbType.VarChar ?
-                    string.Format("'?' + CStr({0})", primaryColumn.ColumnName) :
+                    string.Format("'?' + CStr([{0}])", primaryColumn.ColumnName) :
                     string.Format("(-1)*[{0}]", primaryColumn.ColumnName),
                 primaryColumn.ColumnName);
             if (!this.ExecuteCommand(accessConnection, query, out error))
@@ -415,7 +415,7 @@ namespace GalreVo.Work
                     this.AccessTable.TableName,
                     unique.ColumnName,
                     unique.SqlDbType == SqlDbType.VarChar ?
-                        string.Format("'?' + CStr({0})", primaryColumn.ColumnName) :
+                        string.Format("'?' + CStr([{0}])", primaryColumn.ColumnName) :
                         string.Format("(-1)*[{0}]", primaryColumn.ColumnName),
                     primaryColumn.ColumnName,
                     beginValue,
