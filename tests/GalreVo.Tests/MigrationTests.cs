@@ -69,9 +69,9 @@ namespace GalreVo.Tests
                         server.Name, database, GlobalData.SqlServer_Solnovan_Login, GlobalData.SqlServer_Solnovan_Password);
                     using (SqlConnection connection = new SqlConnection(solnovan))
                         connection.Open();
-                    // The stand-in is version 10.50, which takes level 100.
-                    Assert.Equal(new object[] { 100 }, server.Column("master", "SELECT compatibility_level FROM databases WHERE name = '" + database + "'"));
                 }
+                // The stand-in is version 10.50, which takes level 100.
+                Assert.Equal(new object[] { 100, 100, 100, 100 }, server.Column("master", "SELECT compatibility_level FROM databases WHERE name LIKE 'DB_SOLNOVAN_%'"));
                 Assert.Equal(new object[] { 1, 2, 3 }, server.Column("DB_SOLNOVAN_DATA", "SELECT ID FROM CARD ORDER BY ID"));
                 Assert.Equal(new object[] { new byte[] { 1, 2 } }, server.Column("DB_SOLNOVAN_DATA", "SELECT PHOTO FROM CARD WHERE ID = 1"));
                 Assert.Equal(new object[] { new DateTime(2021, 3, 1, 10, 20, 30) }, server.Column("DB_SOLNOVAN_DATA", "SELECT ISSUED FROM CARD WHERE ID = 1"));
