@@ -117,7 +117,7 @@ namespace GalreVo.Migration
         /// </summary>
         public bool GetAccessDatabaseConnectionString(DateTime dt, out string connectionString)
         {
-            connectionString = GlobalData.GetAccesssDatabaseConnectionString(this.ParentDatabaseType);
+            connectionString = GlobalData.GetAccessDatabaseConnectionString(this.ParentDatabaseType);
             if (string.IsNullOrWhiteSpace(connectionString))
                 return false;
 

@@ -108,7 +108,7 @@ namespace GalreVo.Tools
         /// </summary>
         /// <param name="type">数据库类型</param>
         /// <returns>连接字符串</returns>
-        public static string GetAccesssDatabaseConnectionString(SqlDatabaseType type)
+        public static string GetAccessDatabaseConnectionString(SqlDatabaseType type)
         {
             foreach (int key in AccessDatabases.Databases.Keys)
             {
@@ -170,7 +170,7 @@ namespace GalreVo.Tools
         public static string SqlServer_Solnovan_Password = @"YOUR_PASSWORD";
 
         // 其它
-        public static int SqlServ_Compatibility_Level = 100;
+        public static int SqlServer_Compatibility_Level = 100;
 
         public static string SqlServer_ConnectionString_Master
         {
@@ -189,7 +189,7 @@ namespace GalreVo.Tools
                 SqlServer_Main_Login,
                 SqlServer_Main_Password);
         }
-        public static List<string> GetAccesssTableIDs(SqlDatabaseType type)
+        public static List<string> GetAccessTableIDs(SqlDatabaseType type)
         {
             List<string> result = null;
             foreach (int key in AccessDatabases.Databases.Keys)

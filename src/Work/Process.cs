@@ -589,7 +589,7 @@ namespace GalreVo.Work
 
 		private void AddCommandUpdateConfigSourceID(List<ProcessConfigCommand> commands, SqlDatabaseType type )
 		{
-			List<string> ids = GlobalData.GetAccesssTableIDs( type );
+			List<string> ids = GlobalData.GetAccessTableIDs( type );
 
 			// A null list adds no command. An empty list would produce "IN ()", which is not valid
 			// SQL.

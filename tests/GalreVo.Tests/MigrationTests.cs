@@ -59,7 +59,7 @@ namespace GalreVo.Tests
                 files.Daily(@"C:\Seltalor3\ACCUME\ac210301.mdb", 3);
                 List<string> errors = new List<string>();
                 // The level an earlier run against an older server left behind.
-                GlobalData.SqlServ_Compatibility_Level = 80;
+                GlobalData.SqlServer_Compatibility_Level = 80;
 
                 Assert.True(Load(server, errors).Do(), string.Join(Environment.NewLine, errors));
 
