@@ -90,7 +90,7 @@ namespace GalreVo
             this.Controls.Add(this.buttonExcludeAll);
             this.Name = "UserControl_Database";
             this.Size = new System.Drawing.Size(435, 224);
-            this.SizeChanged += new System.EventHandler(this.UserControl_Databases_SizeChanged);
+            this.SizeChanged += new System.EventHandler(this.UserControl_Database_SizeChanged);
             this.ResumeLayout(false);
 
         }

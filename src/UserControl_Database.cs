@@ -61,7 +61,7 @@ namespace GalreVo
                 // Detaches before filling and reattaches after, so adding checked items does not
                 // write back to the tables. It also keeps a single subscription across repeated
                 // sets.
-                listViewTables.ItemChecked -= listView1_ItemChecked;
+                listViewTables.ItemChecked -= listViewTables_ItemChecked;
 
                 _bSystemChange = true;
 
@@ -81,11 +81,11 @@ namespace GalreVo
                 _bSystemChange = false;
                 CheckButtonAll();
 
-                listViewTables.ItemChecked += new ItemCheckedEventHandler(listView1_ItemChecked);
+                listViewTables.ItemChecked += new ItemCheckedEventHandler(listViewTables_ItemChecked);
             }
         }
 
-        private void listView1_ItemChecked(object sender, ItemCheckedEventArgs e)
+        private void listViewTables_ItemChecked(object sender, ItemCheckedEventArgs e)
         {
             if (_bSystemChange) return;
 
@@ -134,7 +134,7 @@ namespace GalreVo
             }
         }
 
-        private void UserControl_Databases_SizeChanged(object sender, EventArgs e)
+        private void UserControl_Database_SizeChanged(object sender, EventArgs e)
         {
             listViewTables.Size = new System.Drawing.Size(
                 ClientRectangle.Width - 2 * listViewTables.Location.X,
