@@ -70,7 +70,7 @@ namespace GalreVo.Migration
 
                 foreach (DataRow row in indexSchema.Rows)
                 {
-                    if (row[2].ToString().Equals(TableName, StringComparison.OrdinalIgnoreCase))
+                    if (row["TABLE_NAME"].ToString().Equals(TableName, StringComparison.OrdinalIgnoreCase))
                     {
                         string colName = row["COLUMN_NAME"] as string;
                         foreach (AccessColumn c in Columns)
