@@ -158,13 +158,11 @@ namespace GalreVo.Migration
             if (this.SqlDatabaseType == SqlDatabaseType.Unknown)
                 return false;
 
-            string connectionString = ConnectionString;
-
             bool bOpened = false;
             bool bFinished = false;
 
             // An exception from opening or reading gives a false result with its message.
-            using (OleDbConnection connection = new OleDbConnection(connectionString))
+            using (OleDbConnection connection = new OleDbConnection(ConnectionString))
             {
                 try
                 {

@@ -30,13 +30,10 @@ namespace GalreVo.Migration
             GlobalData.AccessAccumeTableName = string.Empty;
             GlobalData.AccessAuditTableName = string.Empty;
 
-            // -------------------
-            string connectionString = GlobalData.ConfigDatabaseConnectionString;
-
             bool bOpened = false;
             bool bFinished = false;
 
-            using (OleDbConnection connection = new OleDbConnection(connectionString))
+            using (OleDbConnection connection = new OleDbConnection(GlobalData.ConfigDatabaseConnectionString))
             {
                 try
                 {
@@ -133,7 +130,7 @@ namespace GalreVo.Migration
             bool hasAudit = false;
             bool hasLogs = false;
 
-            // STEP 1: Initialise the access databases from config file
+            // Initialise the access databases from config file
             foreach (int id in Databases.Keys)
             {
                 AccessDatabase db = Databases[id];
