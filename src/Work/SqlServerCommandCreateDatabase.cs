@@ -27,7 +27,7 @@ namespace GalreVo.Work
 			_commands.Add( new SqlServerCommandItem( false, String.Format( "CREATE DATABASE [{0}] COLLATE SQL_Latin1_General_CP1_CI_AS", databaseName ) ) );
 			// The level here is whatever a previous call left behind. BeforeExecute replaces this
 			// line once it has read the server version.
-			_commands.Add( new SqlServerCommandItem( false, String.Format( "EXEC dbo.sp_dbcmptlevel @dbname=N'{0}', @new_cmptlevel={1}", databaseName, GlobalData.SqlServer_Compatibility_Level ) ) );
+			_commands.Add( CompatibilityLevelCommand() );
 			_commands.Add( new SqlServerCommandItem( false, String.Format( "IF (1 = FULLTEXTSERVICEPROPERTY('IsFullTextInstalled')) BEGIN EXEC [{0}].[dbo].[sp_fulltext_database] @action = 'disable' END", databaseName ) ) );
 
 			// The options are set explicitly instead of relying on the server defaults of the
@@ -107,7 +107,7 @@ namespace GalreVo.Work
 						GlobalData.SqlServer_Compatibility_Level = 100;
 					}
 
-					_commands[1] = new SqlServerCommandItem( false, String.Format( "EXEC dbo.sp_dbcmptlevel @dbname=N'{0}', @new_cmptlevel={1}", DatabaseName, GlobalData.SqlServer_Compatibility_Level ) );
+					_commands[1] = CompatibilityLevelCommand();
 				}
 			}
 
@@ -119,6 +119,11 @@ namespace GalreVo.Work
 		public bool Execute( out string error )
 		{
 			return SqlServer_ExecuteCommandsOnMasterDatabase( out error );
+		}
+
+		private SqlServerCommandItem CompatibilityLevelCommand( )
+		{
+			return new SqlServerCommandItem( false, String.Format( "EXEC dbo.sp_dbcmptlevel @dbname=N'{0}', @new_cmptlevel={1}", DatabaseName, GlobalData.SqlServer_Compatibility_Level ) );
 		}
 	}
 }
