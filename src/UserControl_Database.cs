@@ -75,9 +75,6 @@ namespace GalreVo
                     listViewTables.Items.Add(item);
                 }
 
-                buttonExcludeAll.Enabled = (listViewTables.Items.Count > 0);
-                buttonIncludeAll.Enabled = false;
-
                 _bSystemChange = false;
                 CheckButtonAll();
 
